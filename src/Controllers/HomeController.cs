@@ -1,0 +1,455 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Linq;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net.Mail;
+using System.Web;
+using System.Web.Mvc;
+using Foolog.Models;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Foolog.Controllers
+{
+    public class HomeController : Controller
+    {
+        private DataClasses1DataContext db = new DataClasses1DataContext();
+
+        private static string Escape(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
+
+        public ActionResult UserPage()
+        {
+            ViewBag.picture = Sql.Execute("select * from ProfileImg");
+            ViewBag.myblog = Sql.Execute("select * from myblog");
+            try
+            {
+                var cookie = Request.Cookies["User"];
+                var cookieid = cookie["id"];
+                var email = cookie["email"];
+                var trueid = Sql.Execute("select id from login where email = N'" + Escape(email) + "'").Rows[0][0].ToString();
+
+                if (cookieid == CreateMD5("secure" + trueid + "secure"))
+                {
+                    return View();
+                }
+                return RedirectToAction("Login");
+            }
+            catch (Exception )
+            {
+                return RedirectToAction("Login");
+            }
+        }
+        public static string CreateMD5(string input)
+        {
+            // Use input string to calculate MD5 hash
+            using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+            {
+                byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+                byte[] hashBytes = md5.ComputeHash(inputBytes);
+
+                // Convert the byte array to hexadecimal string
+                StringBuilder sb = new StringBuilder();
+                for (int i = 0; i < hashBytes.Length; i++)
+                {
+                    sb.Append(hashBytes[i].ToString("X2"));
+                }
+                return sb.ToString();
+            }
+        }
+        public ActionResult Login()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult Login(string login, string pass)
+        {
+            string q1 = "select CONVERT(VARCHAR(32), HashBytes('MD5',concat('secure',id, 'secure')), 2), email from login where email = N'" + Escape(login) + "' and password =  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(pass) + "' + 'secure'), 2)";
+            DataTable name = Sql.Execute(q1);
+            DataTable names = Sql.Execute("select email from login where email = N'" + Escape(login) + "'");
+            try
+            {
+                if (names.Rows[0][0].ToString() == login && name.Rows.Count > 0)
+                {
+                    HttpCookie cookie = new HttpCookie("User");
+
+                    cookie.Values.Add("id", name.Rows[0][0].ToString());
+                    cookie.Values.Add("email", name.Rows[0][1].ToString());
+                    Response.Cookies.Add(cookie);
+
+                    return View("UserPage");
+                }
+            }
+            catch (Exception)
+            {
+                ViewBag.Message = string.Format("{0} did not register yet. Please Sign up before Login ", login);
+                return View("SignUp");
+            }
+            return View();
+        }
+
+        public ActionResult SignUp()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult SignUp(string name, string email, string password, string password2)
+        {
+            DataTable dt = Sql.Execute("select email from login where email = N'" + Escape(email) + "'");
+            try
+            {
+                if (dt.Rows[0][0].ToString() == email)
+                {
+                    ViewBag.Message = string.Format("{0}, you signed before. If you forget password click forget password.", name);
+                    return View("Login");
+                }
+            }
+            catch (Exception)
+            {
+                if (password == password2)
+                {
+                    Sql.Execute("insert into login values(N'" + Escape(name) + "', N'" + Escape(email) + "',  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(password) + "' +'secure'), 2))");
+                    return RedirectToAction("Login");
+                }
+                return View();
+            }
+            return View();
+        }
+        public ActionResult ForgetPass()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult ForgetPass(string email, string emailcode)
+        {
+            if (email.Length > 5)
+            {
+                byte[] randomBytes = new byte[4];
+                using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                {
+                    rng.GetBytes(randomBytes);
+                }
+                int code = 100000 + (int)(BitConverter.ToUInt32(randomBytes, 0) % 899999);
+                using (MailMessage mailMessage = new MailMessage())
+                {
+                    mailMessage.From = new MailAddress(email);
+                    mailMessage.To.Add(email);
+                    mailMessage.Subject = "You Forgot Password";
+                    mailMessage.Body = code.ToString();
+
+                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    {
+                        smtp.Credentials = new System.Net.NetworkCredential("sender@mailer.example", "SMTP_PASSWORD_PLACEHOLDER");
+                        smtp.EnableSsl = true;
+                        smtp.Send(mailMessage);
+                    }
+                    Sql.Execute(string.Format("insert into ForgotCode values(N'{0}')", code));
+                }
+            }
+            return RedirectToAction("CheckCode");
+        }
+        public ActionResult CheckCode() 
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult CheckCode(string emailcode)
+        {
+            string query = "select Code from ForgotCode where id = (select max(id) from ForgotCode)";
+            DataTable TrueCode = Sql.Execute(query);
+            if (emailcode == TrueCode.Rows[0][0].ToString())
+            {
+                return RedirectToAction("UpdatePass");
+            }
+            else
+            {
+                ViewBag.Message = string.Format("{0} is not true check your inbox again.", emailcode);
+                return View();
+            }
+
+        }
+        public ActionResult UpdatePass()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult UpdatePass(string email, string password, string password2)
+        {
+            DataTable dt = Sql.Execute("select email from login where email = N'" + Escape(email) + "'");
+            try
+            {
+                if (dt.Rows[0][0].ToString() == email)
+                {
+                    if(password == password2)
+                    {
+                        Sql.Execute("update login set password = CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(password) + "' +'secure'), 2) where email = '" + Escape(email) + "'");
+                        return View("Login");
+                    }
+                    ViewBag.Message = string.Format("password does not confrimed try again");
+                    return View();
+
+
+                }
+            }
+            catch (Exception)
+            {
+                ViewBag.Message = string.Format("This email does not logined before try again or sign up");
+                return View();
+            }
+            return View();
+
+
+        }
+        public ActionResult Index()
+        {
+            ViewBag.recpies = Sql.Execute("select * from Recpies");
+            ViewBag.videos = Sql.Execute("select * from videos");
+            return View();
+        }
+        [HttpPost]
+        public ActionResult Index(contact c, string name, string email, string message)
+        {
+            db.contacts.InsertOnSubmit(c);
+            db.SubmitChanges();
+
+            if (email.Length > 5)
+            {
+                using (MailMessage mailMessage = new MailMessage())
+                {
+                    mailMessage.From = new MailAddress(email);
+                    mailMessage.To.Add(email);
+                    mailMessage.Subject = name + " texted you";
+                    mailMessage.Body = message;
+
+                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    {
+                        smtp.Credentials = new System.Net.NetworkCredential("sender@mailer.example", "SMTP_PASSWORD_PLACEHOLDER");
+                        smtp.EnableSsl = true;
+                        smtp.Send(mailMessage);
+                    }
+                }
+                return RedirectToAction("Index");
+            }
+            else
+            {
+                ViewBag.Message = String.Format("{0} is not valid email try another one", email);
+                return View();
+            }
+
+        }
+        public ActionResult Recpies()
+        {
+            ViewBag.blogdatas = Sql.Execute("select * from Recpies");
+            return View();
+        }
+        [HttpPost]
+        public ActionResult Recpies(HttpPostedFileBase FoodUrl, string FoodTitle, string FoodText, string FoodDate)
+        {
+            if (FoodUrl != null && FoodUrl.ContentLength > 0)
+            {
+                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                       DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
+                       DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                FoodUrl.SaveAs(path);
+                Sql.Execute("insert into Recpies values('" + Escape(FoodTitle) + "','" + Escape(FoodText) + "','" + path12 + "','" + Escape(FoodDate) + "')");
+            }
+            return RedirectToAction("index");
+        }
+        public ActionResult EditRecpies(int id)
+        {
+            ViewBag.recpiesdetail = Sql.Execute(string.Format("select * from recpies where FoodId = {0}", id));
+            return View();
+        }
+        [HttpPost]
+        public ActionResult EditRecpies(int id, string FoodTitle, string FoodText, HttpPostedFileBase FoodUrl, string FoodDate)
+        {
+
+            if (FoodUrl != null && FoodUrl.ContentLength > 0)
+            {
+                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                       DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
+                       DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                FoodUrl.SaveAs(path);
+                Sql.Execute(string.Format("update recpies set FoodTitle = N'{0}', FoodText = N'{1}', FoodUrl = N'{2}', FoodDate = N'{3}' where FoodId = {4}", Escape(FoodTitle), Escape(FoodText), path12, Escape(FoodDate), id));
+            }
+            return RedirectToAction("Recpies");
+        }
+        public ActionResult DeleteRecpies(int id)
+        {
+            ViewBag.removerecpies = Sql.Execute(string.Format("select * from recpies where FoodId = {0}", id));
+            return View();
+        }
+        [HttpPost]
+        public ActionResult DeleteRecpies(int id, string answer)
+        {
+            Sql.Execute(string.Format("delete recpies where FoodId = {0}", id));
+            return RedirectToAction("index");
+        }
+        public ActionResult Videos()
+        {
+            ViewBag.videos = Sql.Execute("select * from videos");
+            return View();
+        }
+        [HttpPost]
+        [ValidateInput(false)]
+        public ActionResult Videos(string VideoLink)
+        {
+                Sql.Execute("insert into videos values(N'" + Escape(VideoLink) + "')");
+            return RedirectToAction("Index");
+        }
+        public ActionResult EditVideos(int id)
+        {
+            ViewBag.videodetails = Sql.Execute(string.Format("select * from videos where id = N'{0}'", id));
+            return View();
+        }
+        [HttpPost]
+        [ValidateInput(false)]
+        public ActionResult EditVideos(int id, string VideoLink)
+        {
+            Sql.Execute(string.Format("update videos set VideoLink =  N'{0}' where id = N'{1}'", Escape(VideoLink), id));
+            return RedirectToAction("Videos");
+        }
+        public ActionResult DeleteVideos(int id)
+        {
+            ViewBag.removevideos = Sql.Execute(string.Format("select * from videos where id = {0}", id));
+            return View();
+        }
+        [HttpPost]
+        public ActionResult DeleteVideos(int id, string answer)
+        {
+            Sql.Execute(string.Format("delete videos where id = {0}", id));
+            return RedirectToAction("videos");
+        }
+        public ActionResult Contact()
+        {
+            List<contact> contacts = new List<contact>();
+            contacts = db.contacts.ToList();
+            return View(contacts);
+        }
+
+        public ActionResult Details()
+        {
+            string a = Request.Params["id"];
+            if (a != null)
+            {
+                ViewBag.detail = Sql.Execute("select * from Recpies where FoodId = N'" + Escape(a) + "'");
+                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b where b.CommentId = N'" + Escape(a) + "'");
+            }
+
+            else
+            {
+                return RedirectToAction("ErrorPage");
+            }
+
+            return View();
+        }
+        [HttpPost]
+        public ActionResult Details(string comments)
+        {
+            Sql.Execute("insert into BlogComments(Comment) values(N'" + Escape(comments) + "')");
+            return View();
+        }
+        public ActionResult AddBlog()
+        {
+            return View();
+        }
+        [HttpPost]
+        [ValidateInput(false)]
+        public ActionResult AddBlog(HttpPostedFileBase BlogUrl, string BlogTitle, string BlogText)
+        {
+            if (BlogUrl != null && BlogUrl.ContentLength > 0)
+            {
+                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                       DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
+                       DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                BlogUrl.SaveAs(path);
+                Sql.Execute("insert into myblog values('" + Escape(BlogTitle) + "','" + Escape(BlogText) + "','" + path12 + "')");
+            }
+            return View("UserPage");
+        }
+        public ActionResult EditBlog(int id)
+        {
+            ViewBag.blogdetails = Sql.Execute(string.Format("select * from myblog where PostId = '{0}'", id));
+            return View();
+        }
+        [HttpPost]
+        [ValidateInput(false)]
+        public ActionResult EditBlog(int id, HttpPostedFileBase BlogUrl, string BlogTitle, string BlogText)
+        {
+
+            if (BlogUrl != null && BlogUrl.ContentLength > 0)
+            {
+                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                       DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
+                       DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                BlogUrl.SaveAs(path);
+                Sql.Execute(string.Format("update myblog set BlogTitle = '{0}', BlogText = '{1}', BlogUrl = '{2}' where PostId = '{3}'", Escape(BlogTitle), Escape(BlogText), path12, id));
+            }
+            return View();
+        }
+        public ActionResult BlogDetails()
+        {
+            string a = Request.Params["id"];
+            if (a != null)
+            {
+                ViewBag.detail = Sql.Execute("select * from myblog where PostId = N'" + Escape(a) + "'");
+                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b, myblog m where m.PostId = N'" + Escape(a) + "' and b.PostId = N'" + Escape(a) + "'");
+            }
+
+            else
+            {
+                return RedirectToAction("BlogDetails");
+            }
+
+            return View();
+        }
+        [HttpPost]
+        public ActionResult BlogDetails(string comments)
+        {
+            Sql.Execute("insert into BlogComments(Comment) values(N'" + Escape(comments) + "')");
+            return View();
+        }
+        public ActionResult DeleteBlog(int id)
+        {
+            ViewBag.removeblogs = Sql.Execute(string.Format("select * from myblog where PostId = {0}", id));
+            return View();
+        }
+        [HttpPost]
+        public ActionResult DeleteBlog(int id, string answer)
+        {
+            Sql.Execute(string.Format("delete myblog where PostId = {0}", id));
+            return RedirectToAction("UserPage");
+        }
+        public ActionResult ErrorPage()
+        {
+            return View();
+        }
+        public ActionResult UpdateProfileImg()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult UpdateProfileImg(HttpPostedFileBase Image)
+        {
+            if (Image != null && Image.ContentLength > 0)
+            {
+                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                       DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
+                       DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
+                string path = System.IO.Path.Combine(Server.MapPath("~/ProfilePicture"), path12);
+                Image.SaveAs(path);
+                Sql.Execute("update ProfileImg set Image = N'" + path12 + "'");
+            }
+            return RedirectToAction("UserPage");
+        }
+
+    }
+}
