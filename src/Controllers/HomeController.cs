@@ -141,10 +141,8 @@ namespace Foolog.Controllers
                     mailMessage.Subject = "You Forgot Password";
                     mailMessage.Body = code.ToString();
 
-                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    using (SmtpClient smtp = new SmtpClient())
                     {
-                        smtp.Credentials = new System.Net.NetworkCredential("sender@mailer.example", "SMTP_PASSWORD_PLACEHOLDER");
-                        smtp.EnableSsl = true;
                         smtp.Send(mailMessage);
                     }
                     Sql.Execute(string.Format("insert into ForgotCode values(N'{0}')", code));
@@ -225,10 +223,8 @@ namespace Foolog.Controllers
                     mailMessage.Subject = name + " texted you";
                     mailMessage.Body = message;
 
-                    using (SmtpClient smtp = new SmtpClient("smtp.gmail.com", 587))
+                    using (SmtpClient smtp = new SmtpClient())
                     {
-                        smtp.Credentials = new System.Net.NetworkCredential("sender@mailer.example", "SMTP_PASSWORD_PLACEHOLDER");
-                        smtp.EnableSsl = true;
                         smtp.Send(mailMessage);
                     }
                 }

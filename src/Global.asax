@@ -1,0 +1,1 @@
+<%@ Application Inherits="Foolog.MvcApplication" Language="C#" %>
