@@ -81,7 +81,7 @@ namespace Foolog.Controllers
                     cookie.Values.Add("email", name.Rows[0][1].ToString());
                     Response.Cookies.Add(cookie);
 
-                    return View("UserPage");
+                    return RedirectToAction("UserPage");
                 }
             }
             catch (Exception)
@@ -368,7 +368,7 @@ namespace Foolog.Controllers
                 BlogUrl.SaveAs(path);
                 Sql.Execute("insert into myblog values('" + Escape(BlogTitle) + "','" + Escape(BlogText) + "','" + path12 + "')");
             }
-            return View("UserPage");
+            return RedirectToAction("UserPage");
         }
         public ActionResult EditBlog(int id)
         {
@@ -389,7 +389,7 @@ namespace Foolog.Controllers
                 BlogUrl.SaveAs(path);
                 Sql.Execute(string.Format("update myblog set BlogTitle = '{0}', BlogText = '{1}', BlogUrl = '{2}' where PostId = '{3}'", Escape(BlogTitle), Escape(BlogText), path12, id));
             }
-            return View();
+            return RedirectToAction("UserPage");
         }
         public ActionResult BlogDetails()
         {
@@ -402,7 +402,7 @@ namespace Foolog.Controllers
 
             else
             {
-                return RedirectToAction("BlogDetails");
+                return RedirectToAction("ErrorPage");
             }
 
             return View();
@@ -410,8 +410,8 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult BlogDetails(string comments)
         {
-            Sql.Execute("insert into BlogComments(Comment) values(N'" + Escape(comments) + "')");
-            return View();
+            Sql.Execute("insert into BlogComments(Comment, PostId) values(N'" + Escape(comments) + "', N'" + Escape(Request.Params["id"]) + "')");
+            return BlogDetails();
         }
         public ActionResult DeleteBlog(int id)
         {
