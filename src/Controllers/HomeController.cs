@@ -348,8 +348,8 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult Details(string comments)
         {
-            Sql.Execute("insert into BlogComments(Comment) values(N'" + Escape(comments) + "')");
-            return View();
+            Sql.Execute("insert into BlogComments(Comment, CommentId) values(N'" + Escape(comments) + "', N'" + Escape(Request.Params["id"]) + "')");
+            return Details();
         }
         public ActionResult AddBlog()
         {

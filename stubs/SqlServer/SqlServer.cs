@@ -140,7 +140,7 @@ namespace SqlServer
                 part = Regex.Replace(part, @"(?i)\b(insert\s+into\s+\w+\s+values\s*\()", "$1null, ");
                 part = Regex.Replace(part, @"(?i)\bCONVERT\(VARCHAR\(\d+\),", "CONVERT(");
                 part = Regex.Replace(part, @"(?i)\s*SELECT CONVERT\(Int,SCOPE_IDENTITY\(\)\)", ";SELECT last_insert_rowid()");
-                parts[i] = Regex.Replace(part, @"(?i)\bint identity\b", "integer");
+                parts[i] = Regex.Replace(part, @"(?i)\bint identity primary key\b", "integer primary key autoincrement");
             }
             return string.Concat(parts);
         }
