@@ -27,7 +27,6 @@ namespace SqlServer
     public sealed class SqlServerConnection : DbConnection
     {
         internal readonly SqliteConnection Inner = new SqliteConnection();
-        private string connectionString;
 
         static SqlServerConnection()
         {
@@ -36,11 +35,7 @@ namespace SqlServer
             SqliteFunction.RegisterFunction(typeof(Concat));
         }
 
-        public override string ConnectionString
-        {
-            get { return connectionString; }
-            set { connectionString = value; }
-        }
+        public override string ConnectionString { get; set; }
         public override string Database { get { return Inner.Database; } }
         public override string DataSource { get { return Inner.DataSource; } }
         public override string ServerVersion { get { return Inner.ServerVersion; } }
@@ -50,7 +45,7 @@ namespace SqlServer
 
         public override void Open()
         {
-            var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            var builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             string file = builder["Data Source"].ToString().Replace("|DataDirectory|", AppDomain.CurrentDomain.GetData("DataDirectory") + "/");
             bool created = !File.Exists(file);
             Inner.ConnectionString = "Data Source=" + file;
