@@ -22,6 +22,34 @@ namespace Foolog.Controllers
             return value == null ? null : value.Replace("'", "''");
         }
 
+        // Keys the hash in the login cookie; made anew at each start, so no one can work a cookie out
+        private static readonly string Secret = CreateSecret();
+
+        private static string CreateSecret()
+        {
+            byte[] randomBytes = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(randomBytes);
+            }
+            return BitConverter.ToString(randomBytes).Replace("-", "");
+        }
+
+        // True when the User cookie is one that Login gave, as UserPage checks it
+        private bool LoggedIn()
+        {
+            try
+            {
+                var cookie = Request.Cookies["User"];
+                var trueid = Sql.Execute("select id from login where email = N'" + Escape(cookie["email"]) + "'").Rows[0][0].ToString();
+                return cookie["id"] == CreateMD5(Secret + trueid + Secret);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         public ActionResult UserPage()
         {
             ViewBag.picture = Sql.Execute("select * from ProfileImg");
@@ -33,7 +61,7 @@ namespace Foolog.Controllers
                 var email = cookie["email"];
                 var trueid = Sql.Execute("select id from login where email = N'" + Escape(email) + "'").Rows[0][0].ToString();
 
-                if (cookieid == CreateMD5("secure" + trueid + "secure"))
+                if (cookieid == CreateMD5(Secret + trueid + Secret))
                 {
                     return View();
                 }
@@ -68,7 +96,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult Login(string login, string pass)
         {
-            string q1 = "select CONVERT(VARCHAR(32), HashBytes('MD5',concat('secure',id, 'secure')), 2), email from login where email = N'" + Escape(login) + "' and password =  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(pass) + "' + 'secure'), 2)";
+            string q1 = "select CONVERT(VARCHAR(32), HashBytes('MD5',concat('" + Secret + "',id, '" + Secret + "')), 2), email from login where email = N'" + Escape(login) + "' and password =  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(pass) + "' + 'secure'), 2)";
             DataTable name = Sql.Execute(q1);
             DataTable names = Sql.Execute("select email from login where email = N'" + Escape(login) + "'");
             try
@@ -145,7 +173,8 @@ namespace Foolog.Controllers
                     {
                         smtp.Send(mailMessage);
                     }
-                    Sql.Execute(string.Format("insert into ForgotCode values(N'{0}')", code));
+                    Sql.Execute(string.Format("insert into ForgotCode values(N'{0}', N'{1}')", code, Escape(email)));
+                    Session["ResetEmail"] = email;
                 }
             }
             return RedirectToAction("CheckCode");
@@ -157,10 +186,11 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult CheckCode(string emailcode)
         {
-            string query = "select Code from ForgotCode where id = (select max(id) from ForgotCode)";
+            string query = "select Code from ForgotCode where id = (select max(id) from ForgotCode where Email = N'" + Escape((string)Session["ResetEmail"]) + "')";
             DataTable TrueCode = Sql.Execute(query);
-            if (emailcode == TrueCode.Rows[0][0].ToString())
+            if (TrueCode.Rows.Count > 0 && emailcode == TrueCode.Rows[0][0].ToString())
             {
+                Session["CheckedEmail"] = Session["ResetEmail"];
                 return RedirectToAction("UpdatePass");
             }
             else
@@ -180,7 +210,7 @@ namespace Foolog.Controllers
             DataTable dt = Sql.Execute("select email from login where email = N'" + Escape(email) + "'");
             try
             {
-                if (dt.Rows[0][0].ToString() == email)
+                if (dt.Rows[0][0].ToString() == email && email == (string)Session["CheckedEmail"])
                 {
                     if(password == password2)
                     {
@@ -219,7 +249,7 @@ namespace Foolog.Controllers
                 using (MailMessage mailMessage = new MailMessage())
                 {
                     mailMessage.From = new MailAddress(email);
-                    mailMessage.To.Add(email);
+                    mailMessage.To.Add(System.Web.Configuration.WebConfigurationManager.AppSettings["ContactEmail"]);
                     mailMessage.Subject = name + " texted you";
                     mailMessage.Body = message;
 
@@ -245,6 +275,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult Recpies(HttpPostedFileBase FoodUrl, string FoodTitle, string FoodText, string FoodDate)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             if (FoodUrl != null && FoodUrl.ContentLength > 0)
             {
                 string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
@@ -264,6 +295,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult EditRecpies(int id, string FoodTitle, string FoodText, HttpPostedFileBase FoodUrl, string FoodDate)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
 
             if (FoodUrl != null && FoodUrl.ContentLength > 0)
             {
@@ -284,6 +316,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult DeleteRecpies(int id, string answer)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             Sql.Execute(string.Format("delete recpies where FoodId = {0}", id));
             return RedirectToAction("index");
         }
@@ -296,6 +329,7 @@ namespace Foolog.Controllers
         [ValidateInput(false)]
         public ActionResult Videos(string VideoLink)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
                 Sql.Execute("insert into videos values(N'" + Escape(VideoLink) + "')");
             return RedirectToAction("Index");
         }
@@ -308,6 +342,7 @@ namespace Foolog.Controllers
         [ValidateInput(false)]
         public ActionResult EditVideos(int id, string VideoLink)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             Sql.Execute(string.Format("update videos set VideoLink =  N'{0}' where id = N'{1}'", Escape(VideoLink), id));
             return RedirectToAction("Videos");
         }
@@ -319,6 +354,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult DeleteVideos(int id, string answer)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             Sql.Execute(string.Format("delete videos where id = {0}", id));
             return RedirectToAction("videos");
         }
@@ -359,6 +395,7 @@ namespace Foolog.Controllers
         [ValidateInput(false)]
         public ActionResult AddBlog(HttpPostedFileBase BlogUrl, string BlogTitle, string BlogText)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             if (BlogUrl != null && BlogUrl.ContentLength > 0)
             {
                 string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
@@ -379,6 +416,7 @@ namespace Foolog.Controllers
         [ValidateInput(false)]
         public ActionResult EditBlog(int id, HttpPostedFileBase BlogUrl, string BlogTitle, string BlogText)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
 
             if (BlogUrl != null && BlogUrl.ContentLength > 0)
             {
@@ -421,6 +459,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult DeleteBlog(int id, string answer)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             Sql.Execute(string.Format("delete myblog where PostId = {0}", id));
             return RedirectToAction("UserPage");
         }
@@ -435,6 +474,7 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult UpdateProfileImg(HttpPostedFileBase Image)
         {
+            if (!LoggedIn()) return RedirectToAction("Login");
             if (Image != null && Image.ContentLength > 0)
             {
                 string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
