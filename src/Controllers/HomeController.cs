@@ -96,17 +96,17 @@ namespace Foolog.Controllers
         [HttpPost]
         public ActionResult Login(string login, string pass)
         {
-            string q1 = "select CONVERT(VARCHAR(32), HashBytes('MD5',concat('" + Secret + "',id, '" + Secret + "')), 2), email from login where email = N'" + Escape(login) + "' and password =  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(pass) + "' + 'secure'), 2)";
-            DataTable name = Sql.Execute(q1);
-            DataTable names = Sql.Execute("select email from login where email = N'" + Escape(login) + "'");
+            string query = "select CONVERT(VARCHAR(32), HashBytes('MD5',concat('" + Secret + "',id, '" + Secret + "')), 2), email from login where email = N'" + Escape(login) + "' and password =  CONVERT(VARCHAR(32), HashBytes('MD5','secure'+ N'" + Escape(pass) + "' + 'secure'), 2)";
+            DataTable user = Sql.Execute(query);
+            DataTable emails = Sql.Execute("select email from login where email = N'" + Escape(login) + "'");
             try
             {
-                if (names.Rows[0][0].ToString() == login && name.Rows.Count > 0)
+                if (emails.Rows[0][0].ToString() == login && user.Rows.Count > 0)
                 {
                     HttpCookie cookie = new HttpCookie("User");
 
-                    cookie.Values.Add("id", name.Rows[0][0].ToString());
-                    cookie.Values.Add("email", name.Rows[0][1].ToString());
+                    cookie.Values.Add("id", user.Rows[0][0].ToString());
+                    cookie.Values.Add("email", user.Rows[0][1].ToString());
                     Response.Cookies.Add(cookie);
 
                     return RedirectToAction("UserPage");
@@ -278,12 +278,12 @@ namespace Foolog.Controllers
             if (!LoggedIn()) return RedirectToAction("Login");
             if (FoodUrl != null && FoodUrl.ContentLength > 0)
             {
-                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                string fileName = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
                        DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
                        DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
-                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), fileName);
                 FoodUrl.SaveAs(path);
-                Sql.Execute("insert into Recpies values('" + Escape(FoodTitle) + "','" + Escape(FoodText) + "','" + path12 + "','" + Escape(FoodDate) + "')");
+                Sql.Execute("insert into Recpies values('" + Escape(FoodTitle) + "','" + Escape(FoodText) + "','" + fileName + "','" + Escape(FoodDate) + "')");
             }
             return RedirectToAction("index");
         }
@@ -299,12 +299,12 @@ namespace Foolog.Controllers
 
             if (FoodUrl != null && FoodUrl.ContentLength > 0)
             {
-                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                string fileName = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
                        DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
                        DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
-                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), fileName);
                 FoodUrl.SaveAs(path);
-                Sql.Execute(string.Format("update recpies set FoodTitle = N'{0}', FoodText = N'{1}', FoodUrl = N'{2}', FoodDate = N'{3}' where FoodId = {4}", Escape(FoodTitle), Escape(FoodText), path12, Escape(FoodDate), id));
+                Sql.Execute(string.Format("update recpies set FoodTitle = N'{0}', FoodText = N'{1}', FoodUrl = N'{2}', FoodDate = N'{3}' where FoodId = {4}", Escape(FoodTitle), Escape(FoodText), fileName, Escape(FoodDate), id));
             }
             return RedirectToAction("Recpies");
         }
@@ -367,11 +367,11 @@ namespace Foolog.Controllers
 
         public ActionResult Details()
         {
-            string a = Request.Params["id"];
-            if (a != null)
+            string id = Request.Params["id"];
+            if (id != null)
             {
-                ViewBag.detail = Sql.Execute("select * from Recpies where FoodId = N'" + Escape(a) + "'");
-                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b where b.CommentId = N'" + Escape(a) + "'");
+                ViewBag.detail = Sql.Execute("select * from Recpies where FoodId = N'" + Escape(id) + "'");
+                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b where b.CommentId = N'" + Escape(id) + "'");
             }
 
             else
@@ -398,12 +398,12 @@ namespace Foolog.Controllers
             if (!LoggedIn()) return RedirectToAction("Login");
             if (BlogUrl != null && BlogUrl.ContentLength > 0)
             {
-                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                string fileName = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
                        DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
                        DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
-                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), fileName);
                 BlogUrl.SaveAs(path);
-                Sql.Execute("insert into myblog values('" + Escape(BlogTitle) + "','" + Escape(BlogText) + "','" + path12 + "')");
+                Sql.Execute("insert into myblog values('" + Escape(BlogTitle) + "','" + Escape(BlogText) + "','" + fileName + "')");
             }
             return RedirectToAction("UserPage");
         }
@@ -420,22 +420,22 @@ namespace Foolog.Controllers
 
             if (BlogUrl != null && BlogUrl.ContentLength > 0)
             {
-                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                string fileName = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
                        DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
                        DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
-                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), path12);
+                string path = System.IO.Path.Combine(Server.MapPath("~/FoodImages"), fileName);
                 BlogUrl.SaveAs(path);
-                Sql.Execute(string.Format("update myblog set BlogTitle = '{0}', BlogText = '{1}', BlogUrl = '{2}' where PostId = '{3}'", Escape(BlogTitle), Escape(BlogText), path12, id));
+                Sql.Execute(string.Format("update myblog set BlogTitle = '{0}', BlogText = '{1}', BlogUrl = '{2}' where PostId = '{3}'", Escape(BlogTitle), Escape(BlogText), fileName, id));
             }
             return RedirectToAction("UserPage");
         }
         public ActionResult BlogDetails()
         {
-            string a = Request.Params["id"];
-            if (a != null)
+            string id = Request.Params["id"];
+            if (id != null)
             {
-                ViewBag.detail = Sql.Execute("select * from myblog where PostId = N'" + Escape(a) + "'");
-                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b, myblog m where m.PostId = N'" + Escape(a) + "' and b.PostId = N'" + Escape(a) + "'");
+                ViewBag.detail = Sql.Execute("select * from myblog where PostId = N'" + Escape(id) + "'");
+                ViewBag.comments = Sql.Execute("select b.comment from BlogComments b, myblog m where m.PostId = N'" + Escape(id) + "' and b.PostId = N'" + Escape(id) + "'");
             }
 
             else
@@ -477,12 +477,12 @@ namespace Foolog.Controllers
             if (!LoggedIn()) return RedirectToAction("Login");
             if (Image != null && Image.ContentLength > 0)
             {
-                string path12 = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
+                string fileName = "photo" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() +
                        DateTime.Now.Day.ToString() + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() +
                        DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + ".png";
-                string path = System.IO.Path.Combine(Server.MapPath("~/ProfilePicture"), path12);
+                string path = System.IO.Path.Combine(Server.MapPath("~/ProfilePicture"), fileName);
                 Image.SaveAs(path);
-                Sql.Execute("update ProfileImg set Image = N'" + path12 + "'");
+                Sql.Execute("update ProfileImg set Image = N'" + fileName + "'");
             }
             return RedirectToAction("UserPage");
         }
