@@ -360,8 +360,7 @@ namespace Foolog.Controllers
         }
         public ActionResult Contact()
         {
-            List<contact> contacts = new List<contact>();
-            contacts = db.contacts.ToList();
+            List<contact> contacts = db.contacts.ToList();
             return View(contacts);
         }
 
